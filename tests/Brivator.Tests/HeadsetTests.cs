@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -100,6 +101,9 @@ namespace Brivator.Tests
                 Assert.Equal("Event: mute", (string)host.Receive()["message"]);
                 File.AppendAllText(device, "01 00 01\n01 00 01\n");
                 Assert.Equal("Event: unmute", (string)host.Receive()["message"]);
+                File.AppendAllText(device, "01 00 01\n");
+                Thread.Sleep(1000);
+                host.Sync();    // one press whose third byte is not 0 does not end the call
                 File.AppendAllText(device, "01 00 00\n");
                 Assert.Equal("Event: endcall", (string)host.Receive()["message"]);
                 Assert.Equal("02 00 00", Leds(device).Last());
@@ -136,6 +140,52 @@ namespace Brivator.Tests
 
                 Plug(folder, "hid#vid_2ea1&pid_0001", "BT-220");
                 Assert.Equal("Event: device attached", (string)host.Receive()["message"]);
+            }
+        }
+    
+        // a click on the form's button, though the form is minimized (only one program runs at a time)
+        private static void Click(string button)
+        {
+            string[] tree = Run("xwininfo", "-root -tree").Split('\n');
+            int at = System.Array.FindIndex(tree, l => l.Contains("\"" + button + "\""));
+            string client = tree[at + 2].Trim().Split(' ')[0];
+            Run("xdotool", "mousemove --window " + client + " 10 10 click --window " + client + " 1");
+        }
+
+        private static string Run(string program, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void TestButtons_SetLedsAndSendEvents()
+        {
+            string folder = HostProcess.NewFolder();
+            string device = Plug(folder, "hid#vid_2ea1&pid_0001", "BT-220");
+            using (HostProcess host = Start(folder))
+            {
+                Click("RingOn");
+                Click("RingOff");
+                Click("RingOn");
+                Click("HookOff");
+                Assert.Equal("Event: acceptcall", (string)host.Receive()["message"]);
+                Click("MuteOn");
+                Assert.Equal("Event: mute", (string)host.Receive()["message"]);
+                Click("MuteOff");
+                Assert.Equal("Event: unmute", (string)host.Receive()["message"]);
+                Click("HookOn");
+                Assert.Equal("Event: endcall", (string)host.Receive()["message"]);
+                Assert.Equal(new[] {
+                    "04 01 00", "04 00 00", "04 01 00",
+                    "02 01 00", "03 00 00",
+                    "03 01 00", "03 00 00",
+                    "03 00 00", "02 00 00" }, Leds(device));
             }
         }
     }

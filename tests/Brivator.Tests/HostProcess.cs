@@ -7,6 +7,8 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brivator.Tests
 {
     // Starts the built Brivator.exe as Chrome does and speaks native messaging with it.
