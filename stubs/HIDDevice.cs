@@ -57,7 +57,7 @@ namespace Brivator
 
         public void write(byte[] data)
         {
-            File.AppendAllText(productInfo.devicePath + ".out", toHex(data) + "\n");
+            File.AppendAllText(productInfo.devicePath + ".out", string.Join(" ", data.Select(b => b.ToString("x2"))) + "\n");
         }
 
         private void readReports()
@@ -87,11 +87,6 @@ namespace Brivator
                 Thread.Sleep(20);
             }
             UsbNotification.deviceRemoved();
-        }
-
-        private static string toHex(byte[] data)
-        {
-            return string.Join(" ", data.Select(b => b.ToString("x2")));
         }
     }
 }
