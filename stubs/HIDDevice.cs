@@ -47,7 +47,14 @@ namespace Brivator
             foreach (string path in Directory.GetFiles(folder).Where(p => !p.EndsWith(".out")))
             {
                 interfaceDetails d = new interfaceDetails();
-                d.product = File.ReadLines(path).FirstOrDefault() ?? "";
+                try
+                {
+                    d.product = File.ReadLines(path).FirstOrDefault() ?? "";
+                }
+                catch (FileNotFoundException)
+                {
+                    continue;   // unplugged meanwhile
+                }
                 d.devicePath = Path.GetFullPath(path);
                 d.InterfaceClassGuid = new Guid("4d1e55b2-f16f-11cf-88cb-001111000030");   // GUID_DEVINTERFACE_HID
                 devices.Add(d);
@@ -86,7 +93,6 @@ namespace Brivator
                 }
                 Thread.Sleep(20);
             }
-            UsbNotification.deviceRemoved();
         }
     }
 }

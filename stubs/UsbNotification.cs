@@ -1,8 +1,10 @@
-// Stand-in for Windows' RegisterDeviceNotification (user32): when an open headset is removed,
-// delivers WM_DEVICECHANGE with DBT_DEVICEREMOVECOMPLETE to the registered window's WndProc,
-// on the window's own thread, as Windows would.
+// Stand-in for Windows' RegisterDeviceNotification (user32): when any device of the class (any file in
+// HEADSETS, see HIDDevice.cs) is removed, delivers WM_DEVICECHANGE with DBT_DEVICEREMOVECOMPLETE to the
+// registered window's WndProc, on the window's own thread, as Windows would.
 using System;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Brivator
@@ -15,10 +17,29 @@ namespace Brivator
 
         public static void RegisterUsbDeviceNotification(IntPtr windowHandle, Guid interfaceClassGuid)
         {
+            if (window == IntPtr.Zero)
+            {
+                new Thread(watchDevices) { IsBackground = true }.Start();
+            }
             window = windowHandle;
         }
 
-        internal static void deviceRemoved()
+        private static void watchDevices()
+        {
+            string[] before = HIDDevice.getConnectedDevices().Select(d => d.devicePath).ToArray();
+            while (true)
+            {
+                Thread.Sleep(20);
+                string[] now = HIDDevice.getConnectedDevices().Select(d => d.devicePath).ToArray();
+                if (before.Except(now).Any())
+                {
+                    deviceRemoved();
+                }
+                before = now;
+            }
+        }
+
+        private static void deviceRemoved()
         {
             Control control = Control.FromHandle(window);
             if (control == null)

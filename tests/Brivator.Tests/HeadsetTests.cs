@@ -133,6 +133,13 @@ namespace Brivator.Tests
                 Assert.Equal("Event: device attached", (string)attached["message"]);
                 Assert.Equal("BT-220", (string)attached["data"][0]["deviceName"]);
 
+                string keyboard = Plug(folder, "hid#vid_046d&pid_c31c", "USB Keyboard");
+                Thread.Sleep(500);
+                File.Delete(keyboard);      // not the headset: no detach
+                Thread.Sleep(500);
+                host.Send(GetDevices);
+                Assert.Equal("Event: devices 0,BT-220", (string)host.Receive()["message"]);
+
                 File.Delete(device);
                 Assert.Equal("Event: device detached", (string)host.Receive()["message"]);
                 host.Send(GetDevices);

@@ -74,7 +74,8 @@ namespace Brivator
                         break;
                     case 0x8004:    // DBT_DEVICEREMOVECOMPLETE
                         {
-                            if (isRemovedCalled == false)
+                            if (isRemovedCalled == false && mCurrentDevice != null
+                                && !HIDDevice.getConnectedDevices().Any(d => d.devicePath == curDeviceInterDetails.devicePath))   // 헤드셋이 아닌 다른 장치가 제거된 경우는 무시
                             {
                                 isRemovedCalled = true;
 
