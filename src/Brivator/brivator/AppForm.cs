@@ -247,7 +247,8 @@ namespace Brivator
         void device_dataReceived(Byte[] message)
         {
             VelbenexUtil.savelog(String.Format("Hook OFF Received Msg {0} {1} {2}", message[0], message[1], message[2]));
-            if (!(mCurrentDevice.productInfo.devicePath.Contains("vid_2ea1") || mCurrentDevice.productInfo.devicePath.Contains("vid_3015"))) {
+            HIDDevice device = mCurrentDevice;  // UI 쓰레드에서 장치 제거시 null이 될 수 있음
+            if (device == null || !(device.productInfo.devicePath.Contains("vid_2ea1") || device.productInfo.devicePath.Contains("vid_3015"))) {
                 return;
             }
             if (HookOff) {
@@ -640,6 +641,7 @@ namespace Brivator
             if (HookOff)
             {
                 lbEvent.Text = "Mute on";
+                Mute = true;
                 LEDMuteFunc(true);
           
 
@@ -682,6 +684,7 @@ namespace Brivator
             if (HookOff)
             {
                 lbEvent.Text = "Mute off";
+                Mute = false;
                 LEDMuteFunc(false);
 
                 SendMessage sendmsg = new SendMessage()
