@@ -14,6 +14,7 @@ namespace Brivator.Tests
             string temp = HostProcess.NewFolder();
             using (HostProcess host = new HostProcess(HostProcess.NewFolder(), temp))
             {
+                host.Sync();
                 Thread.Sleep(2500);     // timer1 has ticked twice: the form is minimized
                 Assert.False(host.process.HasExited);
                 string log = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "AthenaLog"))[0]);

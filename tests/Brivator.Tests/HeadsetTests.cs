@@ -21,7 +21,8 @@ namespace Brivator.Tests
         private static HostProcess Start(string headsets)
         {
             HostProcess host = new HostProcess(headsets);
-            Thread.Sleep(1000);     // Form1_Load opens the headset
+            host.Sync();            // Form1_Load has started the listener,
+            Thread.Sleep(1000);     // and opens the headset just after
             return host;
         }
 
@@ -142,6 +143,7 @@ namespace Brivator.Tests
 
                 File.Delete(device);
                 Assert.Equal("Event: device detached", (string)host.Receive()["message"]);
+                Thread.Sleep(500);          // the form drops the headset just after sending the detach
                 host.Send(GetDevices);
                 Assert.Empty((JArray)host.Receive()["data"]);
 
