@@ -95,8 +95,7 @@ namespace Brivator
                                 arrayList.Add(devdetachinfo);
 
                                 sendmsg_dev_detach.data = arrayList;
-                                Object ojb = sendmsg_dev_detach;
-                                String jsonobj = JsonConvert.SerializeObject(ojb);
+                                String jsonobj = JsonConvert.SerializeObject(sendmsg_dev_detach);
                                 Host.SendMessage(JObject.Parse(jsonobj));
 
                                 mCurrentDevice = null;
@@ -235,8 +234,7 @@ namespace Brivator
                         sendmsg_dev_attach.data = arrayList;
 
 
-                        Object ojb = sendmsg_dev_attach;
-                        String jsonobj = JsonConvert.SerializeObject(ojb);
+                        String jsonobj = JsonConvert.SerializeObject(sendmsg_dev_attach);
                         Host.SendMessage(JObject.Parse(jsonobj));
                     }
                 }
@@ -289,8 +287,7 @@ namespace Brivator
 
                 sendmsg.data = status;
                                 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
         }
@@ -316,8 +313,7 @@ namespace Brivator
 
                 sendmsg.data = dasanversion;
                 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
             else if (recMsg.message.Equals("getinstallinfo"))
@@ -335,8 +331,7 @@ namespace Brivator
 
                 sendmsg.data = installinfo;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
             else if (recMsg.message.Equals("getdevices"))
@@ -367,8 +362,7 @@ namespace Brivator
 
                 sendmsg.requestId = recMsg.requestId;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
             else if (recMsg.message.Equals("currentState"))
@@ -585,8 +579,7 @@ namespace Brivator
 
                 sendmsg.data = status;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 richTextBox1.AppendText("Send Message : ");
                 richTextBox1.AppendText(jsonobj + "\n");
                 Host.SendMessage(JObject.Parse(jsonobj));
@@ -624,8 +617,7 @@ namespace Brivator
 
                     sendmsg.data = status;
 
-                    Object ojb = sendmsg;
-                    String jsonobj = JsonConvert.SerializeObject(ojb);
+                    String jsonobj = JsonConvert.SerializeObject(sendmsg);
                     richTextBox1.AppendText("Send Message : ");
                     richTextBox1.AppendText(jsonobj + "\n");
                     Host.SendMessage(JObject.Parse(jsonobj));
@@ -661,8 +653,7 @@ namespace Brivator
 
                 sendmsg.data = status;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 if (this.richTextBox1.InvokeRequired)
                 {
 
@@ -703,8 +694,7 @@ namespace Brivator
 
                 sendmsg.data = status;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 if (this.richTextBox1.InvokeRequired)
                 {
                     
@@ -750,8 +740,7 @@ namespace Brivator
 
                 sendmsg.data = status;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
             else if (keypressedcount == 1 && lastHookCheckByte == 0)
@@ -774,8 +763,7 @@ namespace Brivator
 
                 sendmsg.data = status;
 
-                Object ojb = sendmsg;
-                String jsonobj = JsonConvert.SerializeObject(ojb);
+                String jsonobj = JsonConvert.SerializeObject(sendmsg);
                 Host.SendMessage(JObject.Parse(jsonobj));
             }
             keypressedcount = 0;
@@ -800,8 +788,7 @@ namespace Brivator
 
             sendmsg.data = status;
 
-            Object ojb = sendmsg;
-            String jsonobj = JsonConvert.SerializeObject(ojb);
+            String jsonobj = JsonConvert.SerializeObject(sendmsg);
             Host.SendMessage(JObject.Parse(jsonobj));
         }
 
