@@ -155,7 +155,7 @@ namespace Brivator
 
                 foreach (HIDDevice.interfaceDetails d in devices)
                 {
-                    if (velbenexNames.Any(d.product.ToString().Contains))
+                    if (velbenexNames.Any(d.product.Contains))
                     {
                         if (count == 0)
                         {
@@ -194,7 +194,7 @@ namespace Brivator
 
                     foreach (HIDDevice.interfaceDetails d in devices)
                     {
-                        if (velbenexNames.Any(d.product.ToString().Contains))
+                        if (velbenexNames.Any(d.product.Contains))
                         {
                             if (count == 0)
                             {
